@@ -1,0 +1,8 @@
+namespace HMWMC.Remote.Shared.Enums;
+
+public enum AppRole
+{
+    None,
+    Agent,
+    Viewer
+}

@@ -1,0 +1,9 @@
+namespace HMWMC.Remote.Shared.Enums;
+
+public enum SessionState
+{
+    Idle,
+    Connecting,
+    WaitingForViewer,
+    Connected
+}
