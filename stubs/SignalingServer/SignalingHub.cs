@@ -196,9 +196,9 @@ public sealed class SignalingHub
                 if (socket.State == WebSocketState.Open)
                     await socket.SendAsync(text.AsMemory(), WebSocketMessageType.Text, true, CancellationToken.None);
             }
-            catch (WebSocketException)
+            catch (Exception)
             {
-                // The other side went away; its own connection ends its session.
+                // The socket went away; its own connection ends its session.
             }
             finally
             {
