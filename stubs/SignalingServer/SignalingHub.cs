@@ -164,22 +164,22 @@ public sealed class SignalingHub
     private sealed class Connection(WebSocket socket)
     {
         private readonly SemaphoreSlim _sendLock = new(1, 1);
+        private readonly byte[] _receiveBuffer = new byte[64 * 1024];
 
         /// <summary>The next whole message, however many frames it takes; null once the client closes.</summary>
         public async Task<byte[]?> ReceiveAsync()
         {
-            var buffer = new byte[64 * 1024];
             using var message = new MemoryStream();
             while (true)
             {
-                var result = await socket.ReceiveAsync(buffer.AsMemory(), CancellationToken.None);
+                var result = await socket.ReceiveAsync(_receiveBuffer.AsMemory(), CancellationToken.None);
                 if (result.MessageType == WebSocketMessageType.Close)
                 {
                     await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
                     return null;
                 }
 
-                message.Write(buffer, 0, result.Count);
+                message.Write(_receiveBuffer, 0, result.Count);
                 if (result.EndOfMessage)
                     return message.ToArray();
             }
