@@ -27,6 +27,6 @@ public partial class MainWindow : Window
         await viewModel.SendFinalDisconnectAsync();
         viewModel.AgentVm.StopClipboardSync();
         viewModel.ViewerVm.StopClipboardSync();
-        Close();
+        _ = Dispatcher.BeginInvoke(Close);
     }
 }
