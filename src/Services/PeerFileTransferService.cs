@@ -703,10 +703,18 @@ namespace HMWMC.Remote.App.Services
 
             App.Log($"[ClipboardText] RX text len={dto.Text.Length} sig={dto.Signature}");
 
-            await _dispatcher.InvokeAsync(() =>
+            try
             {
-                Clipboard.SetText(dto.Text, TextDataFormat.UnicodeText);
-            }, DispatcherPriority.Send);
+                await _dispatcher.InvokeAsync(() =>
+                {
+                    Clipboard.SetText(dto.Text, TextDataFormat.UnicodeText);
+                }, DispatcherPriority.Send);
+            }
+            catch (Exception ex)
+            {
+                App.Log("[ClipboardText] RX error: " + ex.Message);
+                return;
+            }
 
             App.Log("[ClipboardText] RX text applied to system clipboard");
 
@@ -726,7 +734,13 @@ namespace HMWMC.Remote.App.Services
                 return;
             }
 
-            var root = Path.Combine(Path.GetTempPath(), "HMWMC", "Clipboard", payload.TransferId);
+            var clipboardRoot = Path.GetFullPath(Path.Combine(Path.GetTempPath(), "HMWMC", "Clipboard"));
+            var root = GetSafeExtractPath(clipboardRoot, payload.TransferId);
+            if (root is null || string.Equals(root, clipboardRoot, StringComparison.OrdinalIgnoreCase))
+            {
+                return;
+            }
+
             Directory.CreateDirectory(root);
 
             var session = new IncomingSession
@@ -1106,7 +1120,13 @@ namespace HMWMC.Remote.App.Services
                 return;
             }
 
-            var root = Path.Combine(Path.GetTempPath(), "HMWMC", "Clipboard", payload.OfferId);
+            var clipboardRoot = Path.GetFullPath(Path.Combine(Path.GetTempPath(), "HMWMC", "Clipboard"));
+            var root = GetSafeExtractPath(clipboardRoot, payload.OfferId);
+            if (root is null || string.Equals(root, clipboardRoot, StringComparison.OrdinalIgnoreCase))
+            {
+                return;
+            }
+
             try
             {
                 if (Directory.Exists(root))
@@ -1149,7 +1169,15 @@ namespace HMWMC.Remote.App.Services
                 return;
             }
 
-            await _dispatcher.InvokeAsync(() => SetClipboardFiles(clipboardItems, payload.OfferId), DispatcherPriority.Send);
+            try
+            {
+                await _dispatcher.InvokeAsync(() => SetClipboardFiles(clipboardItems, payload.OfferId), DispatcherPriority.Send);
+            }
+            catch (Exception ex)
+            {
+                App.Log("[Clipboard] Offer RX error: " + ex.Message);
+                return;
+            }
             _lastClipboardSequence = GetClipboardSequenceNumber();
             _lastClipboardSignature = string.Empty;
             _lastClipboardTextSignature = string.Empty;
@@ -2186,21 +2214,34 @@ namespace HMWMC.Remote.App.Services
                     : (long)ci * 65536;
 
                 var writeJob = _service.PrepareNativeChunkWrite(tid, iid, ci, fileOffset, data);
+                var statusCode = 404;
 
                 if (writeJob is { } job)
                 {
                     try
                     {
                         await RandomAccess.WriteAsync(job.Handle, data.AsMemory(), job.FileOffset);
+                        statusCode = 200;
                     }
-                    catch (Exception ex) { _service.ReportStatus("Native chunk write error: " + ex.Message); }
+                    catch (Exception ex)
+                    {
+                        _service.ReportStatus("Native chunk write error: " + ex.Message);
+                        lock (_service._incomingLock)
+                        {
+                            if (_service._incoming.TryGetValue(tid, out var session))
+                            {
+                                session.BytesReceived -= data.LongLength;
+                            }
+                        }
+                        statusCode = 500;
+                    }
 
                     // Marshal progress report back to UI thread.
                     _service.ReportNativeChunkProgress(job.Tid, job.ProgressSnapshot);
                 }
 
                 AddCorsHeaders(ctx.Response);
-                ctx.Response.StatusCode = 200;
+                ctx.Response.StatusCode = statusCode;
                 ctx.Response.Close();
             }
 
