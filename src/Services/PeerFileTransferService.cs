@@ -734,9 +734,8 @@ namespace HMWMC.Remote.App.Services
                 return;
             }
 
-            var clipboardRoot = Path.GetFullPath(Path.Combine(Path.GetTempPath(), "HMWMC", "Clipboard"));
-            var root = GetSafeExtractPath(clipboardRoot, payload.TransferId);
-            if (root is null || string.Equals(root, clipboardRoot, StringComparison.OrdinalIgnoreCase))
+            var root = GetClipboardTransferRoot(payload.TransferId);
+            if (root is null)
             {
                 return;
             }
@@ -1120,9 +1119,8 @@ namespace HMWMC.Remote.App.Services
                 return;
             }
 
-            var clipboardRoot = Path.GetFullPath(Path.Combine(Path.GetTempPath(), "HMWMC", "Clipboard"));
-            var root = GetSafeExtractPath(clipboardRoot, payload.OfferId);
-            if (root is null || string.Equals(root, clipboardRoot, StringComparison.OrdinalIgnoreCase))
+            var root = GetClipboardTransferRoot(payload.OfferId);
+            if (root is null)
             {
                 return;
             }
@@ -1859,6 +1857,14 @@ namespace HMWMC.Remote.App.Services
 
                 i++;
             }
+        }
+
+        // A transfer's or offer's own folder: inside the clipboard folder, never that folder itself.
+        private static string? GetClipboardTransferRoot(string id)
+        {
+            var clipboardRoot = Path.GetFullPath(Path.Combine(Path.GetTempPath(), "HMWMC", "Clipboard"));
+            var root = GetSafeExtractPath(clipboardRoot, id);
+            return string.Equals(root, clipboardRoot, StringComparison.OrdinalIgnoreCase) ? null : root;
         }
 
         private static string? GetSafeExtractPath(string root, string relativePath)
