@@ -426,8 +426,8 @@ namespace HMWMC.Remote.App.Services
                     var planJson = BuildNativePlanJson(plan, transferId);
                     _executeJs($"startNativeFileSend({planJson},{_nativeServer.Port},'{_nativeServer.Token}')");
 
-                    var timeout = await Task.WhenAny(_nativeSendCompleter.Task, Task.Delay(TimeSpan.FromMinutes(45)));
-                    var success = ReferenceEquals(timeout, _nativeSendCompleter.Task) && _nativeSendCompleter.Task.IsCompletedSuccessfully && _nativeSendCompleter.Task.Result;
+                    var completed = await Task.WhenAny(_nativeSendCompleter.Task, Task.Delay(TimeSpan.FromMinutes(45)));
+                    var success = ReferenceEquals(completed, _nativeSendCompleter.Task) && _nativeSendCompleter.Task.IsCompletedSuccessfully && _nativeSendCompleter.Task.Result;
 
                     if (success)
                     {
