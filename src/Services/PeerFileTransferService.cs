@@ -596,15 +596,15 @@ namespace HMWMC.Remote.App.Services
 
         private static string BuildNativePlanJson(OutgoingPlan plan, string transferId)
         {
-            var sb = new System.Text.StringBuilder(512);
+            var sb = new StringBuilder(512);
             sb.Append("{\"transferId\":");
-            sb.Append(System.Text.Json.JsonSerializer.Serialize(transferId));
+            sb.Append(JsonSerializer.Serialize(transferId));
             sb.Append(",\"totalBytes\":");
             sb.Append(plan.TotalBytes);
             sb.Append(",\"topLevelEntries\":");
-            sb.Append(System.Text.Json.JsonSerializer.Serialize(plan.TopLevelEntries));
+            sb.Append(JsonSerializer.Serialize(plan.TopLevelEntries));
             sb.Append(",\"directories\":");
-            sb.Append(System.Text.Json.JsonSerializer.Serialize(plan.Directories));
+            sb.Append(JsonSerializer.Serialize(plan.Directories));
             sb.Append(",\"files\":[");
             for (int i = 0; i < plan.Files.Count; i++)
             {
@@ -612,9 +612,9 @@ namespace HMWMC.Remote.App.Services
                 if (i > 0) sb.Append(',');
                 var totalChunks = (int)Math.Ceiling(Math.Max(0L, file.Length) / (double)ChunkSize);
                 sb.Append("{\"itemId\":");
-                sb.Append(System.Text.Json.JsonSerializer.Serialize(file.ItemId));
+                sb.Append(JsonSerializer.Serialize(file.ItemId));
                 sb.Append(",\"relativePath\":");
-                sb.Append(System.Text.Json.JsonSerializer.Serialize(file.RelativePath));
+                sb.Append(JsonSerializer.Serialize(file.RelativePath));
                 sb.Append(",\"length\":");
                 sb.Append(file.Length);
                 sb.Append(",\"totalChunks\":");
@@ -1448,23 +1448,23 @@ namespace HMWMC.Remote.App.Services
                 var bytes = ms.ToArray();
                 if (bytes.Length >= 4)
                 {
-                    return unchecked((DragDropEffects)BitConverter.ToInt32(bytes, 0));
+                    return (DragDropEffects)BitConverter.ToInt32(bytes, 0);
                 }
             }
 
             if (raw is byte[] bytesArr && bytesArr.Length >= 4)
             {
-                return unchecked((DragDropEffects)BitConverter.ToInt32(bytesArr, 0));
+                return (DragDropEffects)BitConverter.ToInt32(bytesArr, 0);
             }
 
             if (raw is int i)
             {
-                return unchecked((DragDropEffects)i);
+                return (DragDropEffects)i;
             }
 
             if (raw is short s)
             {
-                return unchecked((DragDropEffects)s);
+                return (DragDropEffects)s;
             }
 
             return DragDropEffects.None;
@@ -2054,7 +2054,7 @@ namespace HMWMC.Remote.App.Services
                 }
             }
 
-            private static void AddCorsHeaders(System.Net.HttpListenerResponse resp)
+            private static void AddCorsHeaders(HttpListenerResponse resp)
             {
                 resp.Headers["Access-Control-Allow-Origin"] = "*";
             }
@@ -2136,7 +2136,7 @@ namespace HMWMC.Remote.App.Services
                 }
 
                 var expectedOffset = (long)ci * ChunkSize;
-                var length = (int)Math.Min((long)ChunkSize, fileEntry.Length - expectedOffset);
+                var length = (int)Math.Min(ChunkSize, fileEntry.Length - expectedOffset);
                 if (length <= 0)
                 {
                     AddCorsHeaders(ctx.Response);
