@@ -1189,7 +1189,7 @@ namespace HMWMC.Remote.App.Services
             var data = new DataObject();
             data.SetFileDropList(files);
             var dropEffect = new MemoryStream();
-            dropEffect.Write(BitConverter.GetBytes((int)1), 0, 4);
+            dropEffect.Write(BitConverter.GetBytes((int)DragDropEffects.Copy), 0, 4);
             data.SetData("Preferred DropEffect", dropEffect);
 
             if (!string.IsNullOrWhiteSpace(offerId))
