@@ -1017,10 +1017,10 @@ namespace HMWMC.Remote.App.Services
                 return;
             }
 
-            var session = default(IncomingSession);
+            IncomingSession? session;
             lock (_incomingLock)
             {
-                if (!_incoming.TryGetValue(payload.TransferId, out session!))
+                if (!_incoming.TryGetValue(payload.TransferId, out session))
                 {
                     return;
                 }
